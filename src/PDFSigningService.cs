@@ -1,0 +1,84 @@
+using iTextSharp.text.pdf.security;
+using iTextSharp.text.pdf;
+using iTextSharp.text;
+using Org.BouncyCastle.X509;
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
+
+namespace PdfTofSign
+{
+    [Guid("A881694A-E9E1-4901-8102-08B313DDD475")]
+    [ComVisible(true)]
+    public class PDFSigningService
+    {
+        /// <summary>
+        /// Signs each ';'-separated input into the output at the same position; returns "Sucesso",
+        /// "cert" when no certificate is chosen, or an exception message, stopping at the first
+        /// failing file.
+        /// </summary>
+        public static String Sign(string inputPath, string outPath,string imagePath, int leftAss, int botAss, int rightAss,int topAss)
+        {
+            string retorno = "";
+            X509Certificate2 certificate;
+            try
+            {
+                X509Store store = new X509Store(StoreLocation.CurrentUser);
+                store.Open(OpenFlags.ReadOnly);
+                // Opens a modal picker, so a user must be present; SingleSelection means at most
+                // one certificate comes back.
+                X509Certificate2Collection x509Certificate2Collection = X509Certificate2UI.SelectFromCollection(store.Certificates, "Selecione o certificado que será usado", "Clique em \"Mais opções\" para obter a lista completa de certificados", X509SelectionFlag.SingleSelection);
+                if (x509Certificate2Collection.Count > 0)
+                {
+                    certificate = x509Certificate2Collection[0];
+                }
+                else return "cert";
+            }
+            catch (Exception error) { return error.Message; }
+            string[] inputPathArray = inputPath.Split(';');
+            // Paired by index with the inputs: fewer outputs than inputs throws inside the loop
+            // and returns its message.
+            string[] outPathArray = outPath.Split(';');
+            string path1 = "";
+            string path2 = "";
+            for (int i = 0; i < inputPathArray.Length; i++)
+            {
+                path1 = inputPathArray[i];
+                path2 = outPathArray[i];
+                try
+                {
+                    X509CertificateParser p = new X509CertificateParser();
+                    // The chain handed to the signature holds only the signer's own certificate,
+                    // converted to BouncyCastle form.
+                    Org.BouncyCastle.X509.X509Certificate[] c = new Org.BouncyCastle.X509.X509Certificate[] { p.ReadCertificate(certificate.RawData) };
+                    var signature = new X509Certificate2Signature(certificate, "SHA-256");
+
+                    PdfReader pdfReader = new PdfReader(path1);
+                    FileStream stream = new FileStream(path2, FileMode.Create);
+
+                    // '\0' keeps the PDF version of the input.
+                    PdfStamper pdfStamper = PdfStamper.CreateSignature(pdfReader, stream, '\0');
+                    PdfSignatureAppearance signatureAppearance = pdfStamper.SignatureAppearance;
+                    if (!string.IsNullOrEmpty(imagePath))
+                    {
+                        signatureAppearance.SignatureGraphic = Image.GetInstance(imagePath);
+                    }
+                    // Rectangle corners are PDF user-space units on the last page; the field name
+                    // is the same for every file.
+                    signatureAppearance.SetVisibleSignature(new Rectangle(leftAss, botAss, rightAss, topAss), pdfReader.NumberOfPages, "Signature");
+                    signatureAppearance.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.GRAPHIC_AND_DESCRIPTION;
+                    signatureAppearance.Layer2Text = $"Assinado digitalmente por " + certificate.GetNameInfo(X509NameType.DnsName, false) + "\r\n" + DateTime.Now.ToString();
+                    signatureAppearance.Layer2Font = new iTextSharp.text.Font(iTextSharp.text.Font.FontFamily.TIMES_ROMAN, 8);
+
+                    MakeSignature.SignDetached(signatureAppearance, signature, c, null, null, null, 0, CryptoStandard.CMS);
+                    // Overwritten on each pass; if the input list is empty the method returns "".
+                    retorno = "Sucesso";
+
+                }
+                catch (Exception ex) { return ex.Message; }
+            }
+            return retorno;
+        }
+    }
+}
