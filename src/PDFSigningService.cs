@@ -67,11 +67,11 @@ namespace PdfTofSign
                     // Rectangle corners are PDF user-space units on the last page; the field name
                     // is the same for every file.
                     signatureAppearance.SetVisibleSignature(new Rectangle(leftAss, botAss, rightAss, topAss), pdfReader.NumberOfPages, "Signature");
-                    signatureAppearance.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.GRAPHIC_AND_DESCRIPTION;
+                    signatureAppearance.Render = PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
                     signatureAppearance.Layer2Text = $"Assinado digitalmente por " + certificate.GetNameInfo(X509NameType.DnsName, false) + "\r\n" + DateTime.Now.ToString();
-                    signatureAppearance.Layer2Font = new iTextSharp.text.Font(iTextSharp.text.Font.FontFamily.TIMES_ROMAN, 8);
+                    signatureAppearance.Layer2Font = new iTextSharp.text.Font(iTextSharp.text.Font.TIMES_ROMAN, 8);
 
-                    MakeSignature.SignDetached(signatureAppearance, signature, c, null, null, null, 0, CryptoStandard.CMS);
+                    MakeSignature.SignDetached(signatureAppearance, signature, c, null, null, null, 0, CryptoStandard.Cms);
                     // Overwritten on each pass; if the input list is empty the method returns "".
                     retorno = "Sucesso";
 
