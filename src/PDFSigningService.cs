@@ -44,10 +44,10 @@ namespace PdfTofSign
             string path2 = "";
             for (int i = 0; i < inputPathArray.Length; i++)
             {
-                path1 = inputPathArray[i];
-                path2 = outPathArray[i];
                 try
                 {
+                    path1 = inputPathArray[i];
+                    path2 = outPathArray[i];
                     X509CertificateParser p = new X509CertificateParser();
                     // The chain handed to the signature holds only the signer's own certificate,
                     // converted to BouncyCastle form.

@@ -83,6 +83,15 @@ namespace PdfTofSign
             Assert.False(File.Exists(outputs[2]));
         }
 
+        [Fact]
+        public void ReturnsIndexMessageWhenOutputsRunOut()
+        {
+            Store(true);
+            string a = Path.Combine(dir, "a-signed.pdf");
+            Assert.Equal("Index was outside the bounds of the array.", Sign(Pdf("a.pdf") + ";" + Pdf("b.pdf"), a));
+            AssertSigned(a);
+        }
+
         static void AssertSigned(string path)
         {
             AcroFields fields = new PdfReader(path).AcroFields;
