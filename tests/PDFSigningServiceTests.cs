@@ -96,7 +96,7 @@ namespace PdfTofSign
         {
             AcroFields fields = new PdfReader(path).AcroFields;
             Assert.Equal(new[] { "Signature" }, fields.GetSignatureNames());
-            Assert.Equal(2, fields.GetFieldPositions("Signature")[0]);
+            Assert.Equal(new float[] { 2, 36, 36, 250, 100 }, fields.GetFieldPositions("Signature"));
             PdfPkcs7 pkcs7 = fields.VerifySignature("Signature");
             Assert.True(pkcs7.Verify());
             Assert.Contains("CN=PdfTofSign Test", pkcs7.SigningCertificate.SubjectDN.ToString());
