@@ -24,7 +24,7 @@ namespace PdfTofSign
             X509Certificate2 certificate;
             try
             {
-                X509Store store = new X509Store(StoreLocation.CurrentUser);
+                using X509Store store = new X509Store(StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadOnly);
                 // Opens a modal picker, so a user must be present; SingleSelection means at most
                 // one certificate comes back.
@@ -54,8 +54,8 @@ namespace PdfTofSign
                     Org.BouncyCastle.X509.X509Certificate[] c = new Org.BouncyCastle.X509.X509Certificate[] { p.ReadCertificate(certificate.RawData) };
                     var signature = new X509Certificate2Signature(certificate, "SHA-256");
 
-                    PdfReader pdfReader = new PdfReader(path1);
-                    FileStream stream = new FileStream(path2, FileMode.Create);
+                    using PdfReader pdfReader = new PdfReader(path1);
+                    using FileStream stream = new FileStream(path2, FileMode.Create);
 
                     // '\0' keeps the PDF version of the input.
                     PdfStamper pdfStamper = PdfStamper.CreateSignature(pdfReader, stream, '\0');

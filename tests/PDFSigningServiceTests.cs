@@ -92,6 +92,15 @@ namespace PdfTofSign
             AssertSigned(a);
         }
 
+        [Fact]
+        public void ClosesOutputWhenSigningFails()
+        {
+            Store(true);
+            string a = Path.Combine(dir, "a-signed.pdf");
+            Assert.NotEqual("Sucesso", PDFSigningService.Sign(Pdf("a.pdf"), a, Path.Combine(dir, "missing.png"), 36, 36, 250, 100));
+            File.Open(a, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
+        }
+
         static void AssertSigned(string path)
         {
             AcroFields fields = new PdfReader(path).AcroFields;
