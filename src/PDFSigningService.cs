@@ -28,10 +28,10 @@ namespace PdfTofSign
                 store.Open(OpenFlags.ReadOnly);
                 // Opens a modal picker, so a user must be present; SingleSelection means at most
                 // one certificate comes back.
-                X509Certificate2Collection x509Certificate2Collection = X509Certificate2UI.SelectFromCollection(store.Certificates, "Selecione o certificado que será usado", "Clique em \"Mais opções\" para obter a lista completa de certificados", X509SelectionFlag.SingleSelection);
-                if (x509Certificate2Collection.Count > 0)
+                X509Certificate2Collection selection = X509Certificate2UI.SelectFromCollection(store.Certificates, "Selecione o certificado que será usado", "Clique em \"Mais opções\" para obter a lista completa de certificados", X509SelectionFlag.SingleSelection);
+                if (selection.Count > 0)
                 {
-                    certificate = x509Certificate2Collection[0];
+                    certificate = selection[0];
                 }
                 else return "cert";
             }
