@@ -48,10 +48,10 @@ namespace PdfTofSign
                 {
                     path1 = inputPathArray[i];
                     path2 = outPathArray[i];
-                    X509CertificateParser p = new X509CertificateParser();
+                    X509CertificateParser parser = new X509CertificateParser();
                     // The chain handed to the signature holds only the signer's own certificate,
                     // converted to BouncyCastle form.
-                    Org.BouncyCastle.X509.X509Certificate[] c = new Org.BouncyCastle.X509.X509Certificate[] { p.ReadCertificate(certificate.RawData) };
+                    Org.BouncyCastle.X509.X509Certificate[] chain = new Org.BouncyCastle.X509.X509Certificate[] { parser.ReadCertificate(certificate.RawData) };
                     var signature = new X509Certificate2Signature(certificate, "SHA-256");
 
                     using PdfReader pdfReader = new PdfReader(path1);
@@ -71,7 +71,7 @@ namespace PdfTofSign
                     signatureAppearance.Layer2Text = $"Assinado digitalmente por " + certificate.GetNameInfo(X509NameType.DnsName, false) + "\r\n" + DateTime.Now.ToString();
                     signatureAppearance.Layer2Font = new iTextSharp.text.Font(iTextSharp.text.Font.TIMES_ROMAN, 8);
 
-                    MakeSignature.SignDetached(signatureAppearance, signature, c, null, null, null, 0, CryptoStandard.Cms);
+                    MakeSignature.SignDetached(signatureAppearance, signature, chain, null, null, null, 0, CryptoStandard.Cms);
                     // Overwritten on each pass; if the input list is empty the method returns "".
                     retorno = "Sucesso";
 
