@@ -40,22 +40,22 @@ namespace PdfTofSign
             // Paired by index with the inputs: fewer outputs than inputs throws inside the loop
             // and returns its message.
             string[] outPathArray = outPath.Split(';');
-            string path1 = "";
-            string path2 = "";
+            string inputFile = "";
+            string outputFile = "";
             for (int i = 0; i < inputPathArray.Length; i++)
             {
                 try
                 {
-                    path1 = inputPathArray[i];
-                    path2 = outPathArray[i];
+                    inputFile = inputPathArray[i];
+                    outputFile = outPathArray[i];
                     X509CertificateParser parser = new X509CertificateParser();
                     // The chain handed to the signature holds only the signer's own certificate,
                     // converted to BouncyCastle form.
                     Org.BouncyCastle.X509.X509Certificate[] chain = new Org.BouncyCastle.X509.X509Certificate[] { parser.ReadCertificate(certificate.RawData) };
                     var signature = new X509Certificate2Signature(certificate, "SHA-256");
 
-                    using PdfReader pdfReader = new PdfReader(path1);
-                    using FileStream stream = new FileStream(path2, FileMode.Create);
+                    using PdfReader pdfReader = new PdfReader(inputFile);
+                    using FileStream stream = new FileStream(outputFile, FileMode.Create);
 
                     // '\0' keeps the PDF version of the input.
                     PdfStamper pdfStamper = PdfStamper.CreateSignature(pdfReader, stream, '\0');
