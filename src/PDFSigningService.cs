@@ -68,7 +68,7 @@ namespace PdfTofSign
                     // is the same for every file.
                     signatureAppearance.SetVisibleSignature(new Rectangle(leftAss, botAss, rightAss, topAss), pdfReader.NumberOfPages, "Signature");
                     signatureAppearance.Render = PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
-                    signatureAppearance.Layer2Text = $"Assinado digitalmente por " + certificate.GetNameInfo(X509NameType.DnsName, false) + "\r\n" + DateTime.Now.ToString();
+                    signatureAppearance.Layer2Text = "Assinado digitalmente por " + certificate.GetNameInfo(X509NameType.DnsName, false) + "\r\n" + DateTime.Now.ToString();
                     signatureAppearance.Layer2Font = new iTextSharp.text.Font(iTextSharp.text.Font.TIMES_ROMAN, 8);
 
                     MakeSignature.SignDetached(signatureAppearance, signature, chain, null, null, null, 0, CryptoStandard.Cms);
